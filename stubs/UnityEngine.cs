@@ -74,7 +74,6 @@ namespace UnityEngine
 
     public static class Debug
     {
-        public static void Log(object message) { Write("Log", message); }
         public static void LogWarning(object message) { Write("Warning", message); }
         public static void LogError(object message) { Write("Error", message); }
 
@@ -277,15 +276,13 @@ namespace UnityEngine
 
     public class Texture2D : Texture
     {
-        private Color[] pixels;
-
         public Texture2D(int width, int height, TextureFormat format = TextureFormat.ARGB32, bool mipChain = false)
         {
             this.width = width;
             this.height = height;
         }
 
-        public void SetPixels(Color[] colors) { pixels = colors; }
+        public void SetPixels(Color[] colors) { }
 
         public void Apply(bool updateMipmaps, bool makeNoLongerReadable) { }
     }
@@ -445,8 +442,6 @@ namespace UnityEngine
         public static Color color = Color.white;
 
         public static void Box(Rect position, string text) { FrameDriver.Draw("Box", position, text, null, color); }
-
-        public static void Label(Rect position, string text) { Label(position, text, new GUIStyle()); }
 
         public static void Label(Rect position, string text, GUIStyle style)
         {

@@ -99,13 +99,15 @@ namespace ChatterBox.Tests
         [Theory]
         [InlineData(true, 1)]
         [InlineData(false, 2)]
-        public void TriggerOnceShowsThePopupOnlyTheFirstTime(bool triggerOnce, int shown)
+        public void TriggerOnceShowsThePopupOnlyTheFirstTimeAndPopupsQueue(bool triggerOnce, int shown)
         {
             ConfiguredContract contract = Engine.Contract(Engine.Cfg("triggerOnce = " + triggerOnce + "\n" + TwoLines));
+            contract.Accept();
+            contract.Accept();
             int count = 0;
-            for (int i = 0; i < 2; i++)
+            for (int i = 0; i < 3; i++)
             {
-                contract.Accept();
+                // A popup that triggers while another is open waits until that one closes.
                 FrameDriver.Run();
                 count += Engine.Drawn("Box").Count;
                 FrameDriver.Press("Next");
