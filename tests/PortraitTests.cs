@@ -1,4 +1,5 @@
 using KSP.Localization;
+using System.Linq;
 using UnityEngine;
 using Xunit;
 
@@ -12,19 +13,28 @@ namespace ChatterBox.Tests
         }
 
         [Fact]
-        public void AnExplicitNameWinsOverTheInstructorsLocalizedName()
+        public void AnExplicitNameWinsOverTheInstructorsNameAndItsEmoteRunsWhilePaused()
         {
             var prefab = new GameObject("Instructor_Gene");
             KerbalInstructor instructor = prefab.AddComponent<KerbalInstructor>();
             instructor.CharacterName = "#gene";
             instructor.instructorCamera = prefab.AddComponent<Camera>();
+            instructor.anim = prefab.AddComponent<Animation>();
+            instructor.anim_true_nodA = new CharacterAnimationState { name = "true_nodA", clip = new AnimationClip { length = 2f } };
             AssetBase.Prefabs["Instructor_Gene"] = prefab;
             Localizer.Tags["#gene"] = "Gene Kerman";
 
-            var modelOnly = new InstructorPortrait(new CharacterConfig { Model = "Instructor_Gene", SourceMode = PortraitSourceMode.Instructor });
+            var modelOnly = new InstructorPortrait(new CharacterConfig { Model = "Instructor_Gene", Animation = "true_nodA" });
             Assert.Equal("Gene Kerman", modelOnly.DisplayName);
             Assert.IsType<RenderTexture>(modelOnly.Texture);
             Assert.False(modelOnly.IsSignalLost);
+
+            // While the game is paused the emote is stepped in unscaled time.
+            Time.timeScale = 0f;
+            Time.unscaledTime += 0.5f;
+            modelOnly.Tick();
+            KerbalInstructor clone = Object.FindObjectsOfType<KerbalInstructor>().Single(i => i != instructor);
+            Assert.Equal(0.5f, clone.anim["true_nodA"].time, 3);
             var named = new InstructorPortrait(new CharacterConfig { Name = "Boss", HasExplicitName = true, Model = "Instructor_Gene" });
             Assert.Equal("Boss", named.DisplayName);
             Assert.Equal("Gene Kerman", new InstructorPortrait(new CharacterConfig { Image = "GameData/Mod/Gene_Kerman.png" }).DisplayName);
