@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.Globalization;
-using System.Linq;
 using ContractConfigurator;
 using ContractConfigurator.Behaviour;
 using UnityEngine;
@@ -93,30 +92,7 @@ namespace ChatterBox
             }
 
             shown = true;
-            ScenePopupController.Enqueue(new ScenePopupDefinition
-            {
-                Title = definition.Title,
-                Scale = definition.Scale,
-                Aspect = definition.Aspect,
-                ClampTo = definition.ClampTo,
-                SceneAudio = definition.SceneAudio,
-                SceneAudioLevel = definition.SceneAudioLevel,
-                LineAudioLevel = definition.LineAudioLevel,
-                DimGameAudio = definition.DimGameAudio,
-                OffsetH = definition.OffsetH,
-                OffsetV = definition.OffsetV,
-                DimInactiveSpeaker = definition.DimInactiveSpeaker,
-                Presentation = definition.Presentation,
-                Anchor = definition.Anchor,
-                PauseGame = definition.PauseGame,
-                NextButtonText = definition.NextButtonText,
-                CloseButtonText = definition.CloseButtonText,
-                TitleColor = definition.TitleColor,
-                DefaultTextColor = definition.DefaultTextColor,
-                CharacterA = definition.CharacterA == null ? null : definition.CharacterA.Clone(),
-                CharacterB = definition.CharacterB == null ? null : definition.CharacterB.Clone(),
-                Lines = definition.Lines.Select(line => line.Clone()).ToList(),
-            });
+            ScenePopupController.Enqueue(definition.Clone());
         }
 
         /// <summary>

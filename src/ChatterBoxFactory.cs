@@ -572,6 +572,19 @@ namespace ChatterBox
         public CharacterConfig CharacterA;
         public CharacterConfig CharacterB;
         public List<LineConfig> Lines;
+
+        /// <summary>
+        /// The values and strings are copied as they are. The characters and lines get clones of
+        /// their own, because the factory shares its instances with every contract.
+        /// </summary>
+        public ScenePopupDefinition Clone()
+        {
+            ScenePopupDefinition clone = (ScenePopupDefinition)MemberwiseClone();
+            clone.CharacterA = CharacterA == null ? null : CharacterA.Clone();
+            clone.CharacterB = CharacterB == null ? null : CharacterB.Clone();
+            clone.Lines = Lines.Select(line => line.Clone()).ToList();
+            return clone;
+        }
     }
 
     /// <summary>
