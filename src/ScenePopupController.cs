@@ -105,13 +105,9 @@ namespace ChatterBox
 
             sceneSource.Stop();
             sceneFade = 0f;
-            AudioClip sceneClip = GetClip(definition.SceneAudio);
-            if (sceneClip != null)
-            {
-                sceneSource.clip = sceneClip;
-                sceneVolume = Volume(definition.SceneAudioLevel);
-                sceneSource.Play();
-            }
+            // Update sets the scene volume each frame as it fades.
+            sceneVolume = Volume(definition.SceneAudioLevel);
+            Play(sceneSource, definition.SceneAudio, definition.SceneAudioLevel);
 
             if (definition.Presentation == ScenePresentationMode.Action && ChatterBoxSettings.PlayActionTransitionOnOpen)
             {
@@ -176,24 +172,12 @@ namespace ChatterBox
 
             runtime.LastActivatedLineIndex = runtime.CurrentIndex;
             lineSource.Stop();
-            AudioClip clip = GetClip(runtime.Definition.Lines[runtime.CurrentIndex].Audio);
-            if (clip != null)
-            {
-                lineSource.clip = clip;
-                lineSource.volume = Volume(runtime.Definition.LineAudioLevel);
-                lineSource.Play();
-            }
+            Play(lineSource, runtime.Definition.Lines[runtime.CurrentIndex].Audio, runtime.Definition.LineAudioLevel);
         }
 
         private void PlayTransitionAudio()
         {
-            AudioClip clip = GetClip(ChatterBoxSettings.ActionTransitionAudio);
-            if (clip != null)
-            {
-                transitionSource.clip = clip;
-                transitionSource.volume = Volume(ChatterBoxSettings.ActionTransitionLevel);
-                transitionSource.Play();
-            }
+            Play(transitionSource, ChatterBoxSettings.ActionTransitionAudio, ChatterBoxSettings.ActionTransitionLevel);
         }
 
         /// <summary>
@@ -423,20 +407,23 @@ namespace ChatterBox
         /// <summary>
         /// A missing path plays nothing; a path that GameDatabase doesn't hold also logs a warning.
         /// </summary>
-        private static AudioClip GetClip(string path)
+        private static void Play(AudioSource source, string path, float decibels)
         {
             if (string.IsNullOrEmpty(path))
             {
-                return null;
+                return;
             }
 
             AudioClip clip = GameDatabase.Instance != null ? GameDatabase.Instance.GetAudioClip(path) : null;
             if (clip == null)
             {
                 Debug.LogWarning(string.Format("[ChatterBox] Could not find audio clip '{0}'.", path));
+                return;
             }
 
-            return clip;
+            source.clip = clip;
+            source.volume = Volume(decibels);
+            source.Play();
         }
 
         /// <summary>
