@@ -166,7 +166,7 @@ namespace ChatterBox
 
         public bool IsKerbalPortrait
         {
-            get { return config.SourceMode == PortraitSourceMode.Kerbal; }
+            get { return config != null && config.SourceMode == PortraitSourceMode.Kerbal; }
         }
 
         public bool IsSignalLost
@@ -213,7 +213,7 @@ namespace ChatterBox
                 UpdateFallbackTexture();
             }
 
-            if (config.SourceMode == PortraitSourceMode.Kerbal)
+            if (config != null && config.SourceMode == PortraitSourceMode.Kerbal)
             {
                 UpdateKerbalTexture();
                 return;

@@ -38,6 +38,12 @@ namespace ChatterBox.Tests
             var named = new InstructorPortrait(new CharacterConfig { Name = "Boss", HasExplicitName = true, Model = "Instructor_Gene" });
             Assert.Equal("Boss", named.DisplayName);
             Assert.Equal("Gene Kerman", new InstructorPortrait(new CharacterConfig { Image = "GameData/Mod/Gene_Kerman.png" }).DisplayName);
+
+            // A null config falls back to the static signal and keeps ticking.
+            var unconfigured = new InstructorPortrait(null);
+            unconfigured.Tick();
+            Assert.True(unconfigured.IsSignalLost);
+            Assert.False(unconfigured.IsKerbalPortrait);
         }
 
         [Theory]
