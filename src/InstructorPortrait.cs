@@ -213,7 +213,7 @@ namespace ChatterBox
                 UpdateFallbackTexture();
             }
 
-            if (config != null && config.SourceMode == PortraitSourceMode.Kerbal)
+            if (IsKerbalPortrait)
             {
                 UpdateKerbalTexture();
                 return;
