@@ -61,23 +61,23 @@ namespace ChatterBox
                     // This probe exists only to decide which enum to use. If the text is not a
                     // LegacyState name, it throws and the catch parses the value as a current
                     // State instead.
-                    System.Enum.Parse(typeof(ContractConfigurator.Behaviour.TriggeredBehaviour.LegacyState), configNode.GetValue("onState"));
+                    Enum.Parse(typeof(TriggeredBehaviour.LegacyState), configNode.GetValue("onState"));
                     valid &= ConfigNodeUtil.ParseValue<TriggeredBehaviour.LegacyState>(configNode, "onState", x =>
                     {
                         // Legacy values without a case here leave onState at its field default
                         // rather than failing validation.
                         switch (x)
                         {
-                            case ContractConfigurator.Behaviour.TriggeredBehaviour.LegacyState.CONTRACT_ACCEPTED:
+                            case TriggeredBehaviour.LegacyState.CONTRACT_ACCEPTED:
                                 onState = TriggeredBehaviour.State.CONTRACT_ACCEPTED;
                                 break;
-                            case ContractConfigurator.Behaviour.TriggeredBehaviour.LegacyState.CONTRACT_FAILED:
+                            case TriggeredBehaviour.LegacyState.CONTRACT_FAILED:
                                 onState = TriggeredBehaviour.State.CONTRACT_FAILED;
                                 break;
-                            case ContractConfigurator.Behaviour.TriggeredBehaviour.LegacyState.CONTRACT_SUCCESS:
+                            case TriggeredBehaviour.LegacyState.CONTRACT_SUCCESS:
                                 onState = TriggeredBehaviour.State.CONTRACT_SUCCESS;
                                 break;
-                            case ContractConfigurator.Behaviour.TriggeredBehaviour.LegacyState.PARAMETER_COMPLETED:
+                            case TriggeredBehaviour.LegacyState.PARAMETER_COMPLETED:
                                 onState = TriggeredBehaviour.State.PARAMETER_COMPLETED;
                                 break;
                             default:
@@ -419,7 +419,7 @@ namespace ChatterBox
             if (!string.IsNullOrEmpty(character.KerbalSelector))
             {
                 string selector = character.KerbalSelector.Trim();
-                if (selector.Equals("false", System.StringComparison.OrdinalIgnoreCase))
+                if (selector.Equals("false", StringComparison.OrdinalIgnoreCase))
                 {
                     kerbalEnabled = false;
                 }
