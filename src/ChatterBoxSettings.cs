@@ -1,4 +1,3 @@
-using System;
 using System.Globalization;
 using UnityEngine;
 
@@ -195,7 +194,7 @@ namespace ChatterBox
                     CultureInfo.InvariantCulture,
                     out float parsed))
             {
-                UnityEngine.Debug.LogWarning(
+                Debug.LogWarning(
                     $"[ChatterBox] Invalid {key} value '{value}' in CHATTERBOX_SETTINGS. Using {fallback.ToString(CultureInfo.InvariantCulture)}.");
                 return fallback;
             }
@@ -219,7 +218,7 @@ namespace ChatterBox
             }
             catch
             {
-                UnityEngine.Debug.LogWarning(
+                Debug.LogWarning(
                     $"[ChatterBox] Invalid {key} value '{value}' in CHATTERBOX_SETTINGS. Using fallback color.");
                 return fallback;
             }
@@ -237,7 +236,7 @@ namespace ChatterBox
             // whitespace allowed. Values such as "1" or "yes" log a warning and keep the fallback.
             if (!bool.TryParse(value, out bool parsed))
             {
-                UnityEngine.Debug.LogWarning(
+                Debug.LogWarning(
                     $"[ChatterBox] Invalid {key} value '{value}' in CHATTERBOX_SETTINGS. Using {fallback}.");
                 return fallback;
             }
