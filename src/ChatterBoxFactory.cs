@@ -606,7 +606,7 @@ namespace ChatterBox
             // as new.
             LastActivatedLineIndex = -1;
             FirstLineAudioPending = true;
-            FirstLineAudioReadyAt = UnityEngine.Time.unscaledTime + ScenePopupController.InitialLineAudioDelay;
+            FirstLineAudioReadyAt = Time.unscaledTime + ScenePopupController.InitialLineAudioDelay;
             TransitionFromSpeaker = definition.Lines != null && definition.Lines.Count > 0
                 ? definition.Lines[0].Speaker
                 : SceneSpeaker.A;
