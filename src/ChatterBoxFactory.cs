@@ -299,7 +299,7 @@ namespace ChatterBox
         public static bool Load(
             ConfigNode configNode,
             string suffix,
-            System.Action<CharacterConfig> setter,
+            Action<CharacterConfig> setter,
             IContractConfiguratorFactory source,
             bool required)
         {
