@@ -106,7 +106,7 @@ namespace ChatterBox
                 }, this, new List<string>());
             }
 
-            valid &= ConfigNodeUtil.ParseValue<string>(configNode, "title", x => title = x, this, (string)null);
+            valid &= ConfigNodeUtil.ParseValue<string>(configNode, "title", x => title = x, this, null);
             valid &= ConfigNodeUtil.ParseValue<float>(
                 configNode,
                 "scale",
@@ -114,7 +114,7 @@ namespace ChatterBox
                 this,
                 0.5f,
                 x => Validation.Between(x, 0.1f, 1f));
-            valid &= ConfigNodeUtil.ParseValue<string>(configNode, "aspect", x => aspect = x, this, (string)null);
+            valid &= ConfigNodeUtil.ParseValue<string>(configNode, "aspect", x => aspect = x, this, null);
             valid &= ConfigNodeUtil.ParseValue<ClampToMode>(configNode, "clampTo", x => clampTo = x, this, ClampToMode.Aspect);
             valid &= ConfigNodeUtil.ParseValue<float>(
                 configNode,
@@ -164,7 +164,7 @@ namespace ChatterBox
                 "sceneAudio",
                 x => sceneAudio = x,
                 this,
-                (string)null);
+                null);
             valid &= ConfigNodeUtil.ParseValue<float>(
                 configNode,
                 "sceneLevel",
@@ -340,7 +340,7 @@ namespace ChatterBox
                 nameKey,
                 x => character.Name = x,
                 source,
-                (string)null);
+                null);
             // The name is recorded as explicit only when the key is present, so a later step can
             // tell an empty default apart from a name the config actually set.
             character.HasExplicitName = configNode.HasValue(nameKey);
@@ -349,19 +349,19 @@ namespace ChatterBox
                 modelKey,
                 x => character.Model = x,
                 source,
-                (string)null);
+                null);
             valid &= ConfigNodeUtil.ParseValue<string>(
                 configNode,
                 imageKey,
                 x => character.Image = x,
                 source,
-                (string)null);
+                null);
             valid &= ConfigNodeUtil.ParseValue<string>(
                 configNode,
                 animationKey,
                 x => character.Animation = x,
                 source,
-                (string)null);
+                null);
 
             // Setting the gender, crew index or an excluded name implies the kerbal source even
             // when no kerbal key is given.
@@ -376,7 +376,7 @@ namespace ChatterBox
                 kerbalKey,
                 x => character.KerbalSelector = x,
                 source,
-                (string)null);
+                null);
             valid &= ConfigNodeUtil.ParseValue<ProtoCrewMember.Gender>(
                 configNode,
                 genderKey,
@@ -518,8 +518,8 @@ namespace ChatterBox
             bool valid = true;
             valid &= ConfigNodeUtil.ParseValue<SceneSpeaker>(configNode, "speaker", x => Speaker = x, source);
             valid &= ConfigNodeUtil.ParseValue<string>(configNode, "text", x => Text = x, source);
-            valid &= ConfigNodeUtil.ParseValue<Color?>(configNode, "textColor", x => TextColor = x, source, (Color?)null);
-            valid &= ConfigNodeUtil.ParseValue<string>(configNode, "audio", x => Audio = x, source, (string)null);
+            valid &= ConfigNodeUtil.ParseValue<Color?>(configNode, "textColor", x => TextColor = x, source, null);
+            valid &= ConfigNodeUtil.ParseValue<string>(configNode, "audio", x => Audio = x, source, null);
             valid &= ConfigNodeUtil.ParseValue<LineJustify>(
                 configNode,
                 "justify",
